@@ -80,13 +80,13 @@ namespace ymc
             // ModeControl is created only after both files report Trusted, and the first failure
             // stops further checks.
             var dptfVerifyResult = Evritra.CertificateValidation.FileValidator.GetTrustStatus(serviceFolder.ToString() + "\\dptf.dll");
-            if (dptfVerifyResult != Evritra.CertificateValidation.TrustStatus.Trusted)
+            if (dptfVerifyResult != Evritra.CertificateValidation.FileValidator.TrustStatus.FileTrusted)
             {
                 System.Diagnostics.Trace.WriteLine("[Failed]" + "VerifyResult:dptf.dll");
                 return;
             }
             var sensorAndLocationVerifyResult = Evritra.CertificateValidation.FileValidator.GetTrustStatus(serviceFolder.ToString() + "\\Windows7.SensorAndLocation.dll");
-            if (sensorAndLocationVerifyResult != Evritra.CertificateValidation.TrustStatus.Trusted)
+            if (sensorAndLocationVerifyResult != Evritra.CertificateValidation.FileValidator.TrustStatus.FileTrusted)
             {
                 System.Diagnostics.Trace.WriteLine("[Failed]" + "VerifyResult:Windows7.SensorAndLocation.dll");
                 return;
