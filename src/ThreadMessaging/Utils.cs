@@ -13,7 +13,7 @@ namespace ThreadMessaging
     {
         public byte Revision;
         public byte Sbz1;
-        public int Control;
+        public ushort Control;
         public IntPtr Owner;
         public IntPtr Group;
         public IntPtr Sacl;
@@ -25,9 +25,9 @@ namespace ThreadMessaging
     {
         public byte AclRevision;
         public byte Sbz1;
-        public uint AclSize;
-        public uint AceCount;
-        public uint Sbz2;
+        public ushort AclSize;
+        public ushort AceCount;
+        public ushort Sbz2;
     }
 
     /// <summary>

@@ -196,11 +196,18 @@ namespace ymc
         }
 
         /// <summary>
-        /// Drops the current sensor and any pending reset, then enumerates again.
+        /// Drops the current sensor, its handler and any pending reset, releases the last
+        /// enumeration, then enumerates again.
         /// </summary>
         public void OnResume()
         {
             m_timerDataError.Stop();
+            Sensor sensor = m_sensor;
+            if (sensor != null)
+            {
+                sensor.DataUpdated -= OnDataUpdated;
+            }
+            Deinitialize();
             m_sensor = null;
             Initialize();
         }
@@ -212,12 +219,14 @@ namespace ymc
         public void GetCurrentAngle()
         {
             System.Diagnostics.Trace.WriteLine("[ymc]:GetCurrentAngle");
-            if (m_sensor == null)
+            // Read once: the reset timer may drop m_sensor on a pool thread meanwhile.
+            Sensor sensor = m_sensor;
+            if (sensor == null)
             {
                 System.Diagnostics.Trace.WriteLine("[ymc]:mxl-3- ohohohoho hahahahah");
                 return;
             }
-            GetDataUpdated(m_sensor, m_sensor.GetDataReport());
+            GetDataUpdated(sensor, sensor.GetDataReport());
         }
 
         // SensorEnter event handler
