@@ -9,7 +9,7 @@ namespace ymc
     using Evritra.CertificateValidation;  
     /// <summary>
     /// Tracks one hinge sensor. It attaches the sensor, reads the two angles and AccelX from each
-    /// report, and raises m_AngleChanged. After failed reads it resets the device through dptf.dll,
+    /// report, and raises AngleChanged. After failed reads it resets the device through dptf.dll,
     /// but only once the library's signature checks out.
     /// </summary>
     internal class AngleSensor
@@ -70,7 +70,7 @@ namespace ymc
         /// Raised after every report that passes the checks, whether or not the angles differ from
         /// the previous report.
         /// </summary>
-        public event EventHandler m_AngleChanged;
+        public event EventHandler AngleChanged;
 
         // Instance data
         private Sensor m_sensor;
@@ -305,9 +305,9 @@ namespace ymc
                 bExc = false;
                 // A good report cancels any pending reset.
                 m_timerDataError.Stop();
-                if (m_AngleChanged != null)
+                if (AngleChanged != null)
                 {
-                    m_AngleChanged(this, EventArgs.Empty);
+                    AngleChanged(this, EventArgs.Empty);
                 }
                 else
                 {
@@ -347,9 +347,9 @@ namespace ymc
 
                 bExc = false;
                 m_timerDataError.Stop();
-                if (m_AngleChanged != null)
+                if (AngleChanged != null)
                 {
-                    m_AngleChanged(this, EventArgs.Empty);
+                    AngleChanged(this, EventArgs.Empty);
                 }
             }
             catch (Exception)

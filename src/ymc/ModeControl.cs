@@ -33,7 +33,7 @@ namespace ymc
                 Trace.WriteLine("ymc: DeviceControl Initialize failed");
                 return false;
             }
-            m_angleSensor.m_AngleChanged += OnAngleChanged;
+            m_angleSensor.AngleChanged += OnAngleChanged;
             m_angleSensor.Initialize();
             // Sets the mode from the current hinge position without waiting for it to move.
             m_angleSensor.GetCurrentAngle();
@@ -45,7 +45,7 @@ namespace ymc
         /// </summary>
         public void Stop()
         {
-            m_angleSensor.m_AngleChanged -= OnAngleChanged;
+            m_angleSensor.AngleChanged -= OnAngleChanged;
             m_angleSensor.Deinitialize();
             ApplyMode(MODE_LAPTOP);
             m_deviceControl.DeInitialize();
