@@ -91,7 +91,7 @@ namespace ymc
         /// <summary>
         /// 0x8310&lt;&lt;16 | 0x830&lt;&lt;2 with METHOD_BUFFERED and any access gives 0x831020C0.
         /// </summary>
-        static uint IOCTL_ENERGYDRV_CONTROL = CTL_CODE(FILE_DEVICE_ENERGYDRV, IOCTL_BASE, 0, 0);
+        static uint IOCTL_ENERGYDRV_CONTROL = CTL_CODE(FILE_DEVICE_ENERGYDRV, IOCTL_BASE, METHOD_BUFFERED, FILE_ANY_ACCESS);
 
         /// <summary>
         /// This must run before any ConfigCFaceInput, SendModeToEC or ConfigLid2Switch call,
@@ -105,7 +105,7 @@ namespace ymc
                                      0,
                                      FILE_SHARE_READ | FILE_SHARE_WRITE,
                                      IntPtr.Zero,
-                                     (UInt32)FILE_CREATE_ALWAYS,
+                                     FILE_CREATE_ALWAYS,
                                      0,
                                      IntPtr.Zero);
             // A false result leaves an invalid handle, so every later DeviceWrite returns false
@@ -171,7 +171,7 @@ namespace ymc
                                         0,
                                         FILE_SHARE_READ | FILE_SHARE_WRITE,
                                         IntPtr.Zero,
-                                        (UInt32)FILE_CREATE_ALWAYS,
+                                        FILE_CREATE_ALWAYS,
                                         0,
                                         IntPtr.Zero);
             if (hDevice.IsInvalid)
