@@ -141,7 +141,7 @@ namespace ymc
 
         protected override void OnSessionChange(SessionChangeDescription changeDescription)
         {
-            var activeSessionId = WTSGetActiveConsoleSessionId();
+            WTSGetActiveConsoleSessionId();
 
             switch (changeDescription.Reason)
             {
@@ -186,7 +186,7 @@ namespace ymc
                 // Flag 1 (DEVICE_NOTIFY_SERVICE_HANDLE) means the recipient is a service status
                 // handle. Changes therefore arrive as SERVICE_CONTROL_POWEREVENT with
                 // PBT_POWERSETTINGCHANGE. The returned handle is not kept.
-                IntPtr registration_handle = RegisterPowerSettingNotification(_svcStatusHandle, ref GUID_POWER_SETTING_consts[i], (int)1);
+                RegisterPowerSettingNotification(_svcStatusHandle, ref GUID_POWER_SETTING_consts[i], 1);
             }
         }
 
